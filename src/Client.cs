@@ -762,30 +762,30 @@ internal class Client
                         searchparam = parstext[1].ToLower().Trim();
                         resText += " " + searchparam + "<br>";
                         String fileText = "";
-                        string[] fileEntries = Directory.GetFiles(WebEditor.ProjectPath + "tasks\\", "*.xml");
+                        string[] fileEntries = Directory.GetFiles(WebEditor.ProjectPath + "tasks/", "*.xml");
                         foreach (string fn in fileEntries)
                         {
                             fileText = File.ReadAllText(fn);
-                            if (fileText.ToLower().Contains(">"+searchparam)) resText += "Задача " + fn.Substring(fn.LastIndexOf('\\') + 1) + "<br>";
+                            if (fileText.ToLower().Contains(">"+searchparam)) resText += "Задача " + fn.Substring(fn.LastIndexOf('/') + 1) + "<br>";
                         }
-                        fileEntries = Directory.GetFiles(WebEditor.ProjectPath + "tasks\\", "*.js");
+                        fileEntries = Directory.GetFiles(WebEditor.ProjectPath + "tasks/", "*.js");
                         foreach (string fn in fileEntries)
                         {
                             fileText = File.ReadAllText(fn);
-                            if (fileText.ToLower().Contains("$" + searchparam)) resText += "Задача " + fn.Substring(fn.LastIndexOf('\\') + 1) + "<br>";
+                            if (fileText.ToLower().Contains("$" + searchparam)) resText += "Задача " + fn.Substring(fn.LastIndexOf('/') + 1) + "<br>";
                         }
 
-                        fileEntries = Directory.GetFiles(WebEditor.ProjectPath+"www\\", "*.html");
+                        fileEntries = Directory.GetFiles(WebEditor.ProjectPath+"www/", "*.html");
                         foreach (string fn in fileEntries)
                         {
                             fileText = File.ReadAllText(fn);
-                            if (fileText.ToLower().Contains("$" + searchparam)) resText += "Страница " + fn.Substring(fn.LastIndexOf('\\') + 1) + "<br>";
+                            if (fileText.ToLower().Contains("$" + searchparam)) resText += "Страница " + fn.Substring(fn.LastIndexOf('/') + 1) + "<br>";
                         }
 
                         fileText = File.ReadAllText(WebEditor.ProjectPath + "tasks.xml");
                         if (fileText.ToLower().Contains("$" + searchparam)) resText += "Логика задач и(или) фоновые задачи";
                     }
-                    if (resText == "") resText = "Ничего Не Найдено";
+                    if (resText == "" || resText == " " + parstext[1].ToLower().Trim() + "<br>") resText = "Ничего Не Найдено";
                     Response = Response.Replace("<INCRESULT>", resText);
                 }
 
@@ -860,7 +860,7 @@ internal class Client
                                     }
                                     File.WriteAllLines(WebEditor.ProjectPath + "tagl.txt", taglines1);
                                 }
-                                else
+                                else if (!pars.Contains("del="))
                                 {
                                     resText = "Неверный формат";
                                 }
@@ -1386,15 +1386,15 @@ internal class Client
                     if (results1[0] == "name") sname = results1[1];
                     if (sname != "condition" && !sname.Contains('$'))
                     {
-                        if (File.Exists(WebEditor.ProjectPath + "tasks\\" + sname + ".xml"))
+                        if (File.Exists(WebEditor.ProjectPath + "tasks/" + sname + ".xml"))
                         {
-                            File.Delete(WebEditor.ProjectPath + "tasks\\" + sname + ".xml");
+                            File.Delete(WebEditor.ProjectPath + "tasks/" + sname + ".xml");
                         }
                         else
                         {
-                            if (File.Exists(WebEditor.ProjectPath + "tasks\\" + sname + ".js"))
+                            if (File.Exists(WebEditor.ProjectPath + "tasks/" + sname + ".js"))
                             {
-                                File.Delete(WebEditor.ProjectPath + "tasks\\" + sname + ".js");
+                                File.Delete(WebEditor.ProjectPath + "tasks/" + sname + ".js");
                             }
                             else
                             {
@@ -1439,8 +1439,8 @@ internal class Client
                     }
                     if (ttype != "condition" && ttype != "change")
                     {
-                        if (ttype == "script") taskFile = WebEditor.ProjectPath + "tasks\\" + sname +".js";
-                        else taskFile = WebEditor.ProjectPath + "tasks\\" + sname + ".xml";
+                        if (ttype == "script") taskFile = WebEditor.ProjectPath + "tasks/" + sname +".js";
+                        else taskFile = WebEditor.ProjectPath + "tasks/" + sname + ".xml";
                         
                         if (File.Exists(taskFile))
                         {
@@ -1501,23 +1501,23 @@ internal class Client
                     }
                     if (soldname != "" && sname != "")
                     {
-                        if (File.Exists(WebEditor.ProjectPath + "tasks\\" + sname + ".js") || File.Exists(WebEditor.ProjectPath + "tasks\\" + sname + ".xml"))
+                        if (File.Exists(WebEditor.ProjectPath + "tasks/" + sname + ".js") || File.Exists(WebEditor.ProjectPath + "tasks/" + sname + ".xml"))
                         {
                             resText = "Такая задача уже существует!";
                         }
                         else
                         {
-                            taskFile = WebEditor.ProjectPath + "tasks\\" + soldname + ".js";
+                            taskFile = WebEditor.ProjectPath + "tasks/" + soldname + ".js";
                             if (File.Exists(taskFile))
                             {
                                 ttype = "script";
                                 String oldTaskFile = taskFile;
-                                taskFile = WebEditor.ProjectPath + "tasks\\" + sname + ".js";
+                                taskFile = WebEditor.ProjectPath + "tasks/" + sname + ".js";
                                 File.Copy(oldTaskFile, taskFile, true);
                             }
                             else
                             {
-                                taskFile = WebEditor.ProjectPath + "tasks\\" + soldname + ".xml";
+                                taskFile = WebEditor.ProjectPath + "tasks/" + soldname + ".xml";
                                 if (File.Exists(taskFile))
                                 {
                                     XmlDocument indexFile = new XmlDocument();
@@ -1533,7 +1533,7 @@ internal class Client
                                         XmlText newName = indexFile.CreateTextNode(sname);
                                         xEl.AppendChild(newName);
                                         xRoot?.AppendChild(xEl);
-                                        taskFile = WebEditor.ProjectPath + "tasks\\" + sname + ".xml";
+                                        taskFile = WebEditor.ProjectPath + "tasks/" + sname + ".xml";
                                         indexFile.Save(taskFile);
                                  
                                     }
@@ -1609,7 +1609,7 @@ internal class Client
                 string uploadfile = "";
                 bool buploaded = false;
                 string uploaddata = "";
-                filename= WebEditor.ProjectPath+ "tasks\\" + RequestedUri.Replace("/", "").Remove(RequestedUri.LastIndexOf("."))+"js";
+                filename= WebEditor.ProjectPath+ "tasks/" + RequestedUri.Replace("/", "").Remove(RequestedUri.LastIndexOf("."))+"js";
                 
                 if (type.Trim() == "POST")
                 {
@@ -1761,7 +1761,7 @@ internal class Client
                 XmlDocument tasksFile;
                 String rHTML;
                 
-                string tasksFilePath = WebEditor.ProjectPath + "tasks\\" + RequestedUri.Replace("/", "").Remove(RequestedUri.LastIndexOf(".")) + "xml";
+                string tasksFilePath = WebEditor.ProjectPath + "tasks/" + RequestedUri.Replace("/", "").Remove(RequestedUri.LastIndexOf(".")) + "xml";
                 tasksFile = new XmlDocument();
                 dbglevel = "Попытка загрузки файла " + tasksFilePath;
                 tasksFile.Load(tasksFilePath);
@@ -1923,7 +1923,7 @@ internal class Client
             if (Ext == ".htmlsr" || Ext == ".htmsr")
             {
             //htmlsr -editor+save
-            String filename = WebEditor.ProjectPath + "www\\" + RequestedUri.Replace("/", "").Remove(RequestedUri.LastIndexOf(".")-1) + Ext.Remove(Ext.IndexOf("s"));
+            String filename = WebEditor.ProjectPath + "www/" + RequestedUri.Replace("/", "").Remove(RequestedUri.LastIndexOf(".")-1) + Ext.Remove(Ext.IndexOf("s"));
 
             if (type.Trim() == "POST")
             {

@@ -84,7 +84,7 @@ class Server
         Listener.Start();
         while (true)
         {
-            Thread.Sleep(100);
+            System.Threading.Thread.Sleep(100);
             TcpClient Client = Listener.AcceptTcpClient();
             Thread Thread = new Thread(new ParameterizedThreadStart(ClientThread));
             // Background threads do not keep the process alive when the main thread ends.
