@@ -1627,7 +1627,7 @@ internal class Client
                         buploaded = true;
                         stringerror = "OK";
                         string srcdoc="";
-                        string[] src0 = uploaddata.Split(new Char[] { '$' }, StringSplitOptions.RemoveEmptyEntries);
+                        string[] src0 = uploaddata.Split(new Char[] { '$' }, StringSplitOptions.None);
                         Int32 present = 0;
                         string ss = " ~/\\+- <>=!*&?:;,.'''()" + "[" + "]" + "\r\n"+"\t";
                         char[] separators = ss.ToCharArray();

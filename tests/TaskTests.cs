@@ -96,6 +96,8 @@ public class TaskTests : IClassFixture<ConsoleProcess>
         string Check(string text) => console.Http("POST", session + "calc.taskjs", ConsoleProcess.Form("script", text, "checkmyscript", "1"));
         Assert.Contains("<p>OK</p>", Check(script + " $System_x = 1;"));
         Assert.Contains("Тег nosuch не существует", Check("var y = 1; $nosuch = 2;"));
+        Assert.Contains("<p>OK</p>", Check("$level += 1;"));
+        Assert.Contains("Тег nope не существует", Check("$nope = 1;"));
         string error = Check("var z = ;");
         Assert.Contains("Jint", error);
         Assert.Contains(">var z = ;</textarea>", error);
