@@ -99,7 +99,9 @@ internal class Client
             while ((Count = Client.GetStream().Read(Buffer, 0, Buffer.Length)) > 0)
             {
                 CurrentReply += Encoding.ASCII.GetString(Buffer, 0, Count);
-                if (CurrentReply.IndexOf("\r\n\r\n") >= 0 || CurrentReply.Length >= (Buffer.Length / 8))
+                int HeadEnd = CurrentReply.IndexOf("\r\n\r\n");
+                Match LengthMatch = Regex.Match(CurrentReply.Substring(0, Math.Max(HeadEnd, 0)), @"\nContent-Length:\s*(\d+)", RegexOptions.IgnoreCase);
+                if ((HeadEnd >= 0 && (!LengthMatch.Success || CurrentReply.Length - HeadEnd - 4 >= Convert.ToInt32(LengthMatch.Groups[1].Value))) || CurrentReply.Length >= (Buffer.Length / 8))
                 {
                     break;
                 }
@@ -141,17 +143,18 @@ internal class Client
                 RequestedUri += "index.htm";
 
             // Тип контента теперь равен расширению файла
-            string Ext = RequestedUri.Substring(RequestedUri.LastIndexOf('.')); //Сюда мы запишем расширение - отделим его для начала
+            string Ext = RequestedUri.LastIndexOf('.') >= 0 ? RequestedUri.Substring(RequestedUri.LastIndexOf('.')) : null; //Сюда мы запишем расширение - отделим его для начала
                         
-            if (Ext == null)return;
+            if (Ext == null) { SendError(Client, 404); return; }
 
             int removeSession = -1;
            
-            // Условие активации сессии
+            // Условие активации сессии: страницы и задачи — только в сессии
+            bool sessionOnly = Ext == ".htm" || Ext == ".html" || Ext == ".task" || Ext == ".taskjs" || Ext == ".htmlsr" || Ext == ".htmsr";
             String[] file = RequestedUri.Split("/", StringSplitOptions.None);
             if (file.Length > 2 && RequestedUri.Contains("systemcid"))
             {
-                if (Ext == ".htm" || Ext == ".html")
+                if (sessionOnly)
                 { 
                     int i=0;
                     foreach (ClientSession session in sessions)
@@ -173,7 +176,7 @@ internal class Client
                             i++;
                         }
                     }
-                    else RequestedUri = "/logout.html";
+                    else { RequestedUri = "/logout.html"; Ext = ".html"; }
                 }
                 else
                 {
@@ -186,6 +189,11 @@ internal class Client
                     }
                 }
                    
+            }
+            else if (sessionOnly && RequestedUri != "/index.htm" && RequestedUri != "/logon.html" && RequestedUri != "/logout.html")
+            {
+                RequestedUri = "/logout.html";
+                Ext = ".html";
             }
 
             String FilePath = "";
@@ -212,7 +220,7 @@ internal class Client
                     ContextT = "text/html";
                     break;
                 case ".css":
-                    ContextT = "text/stylesheet";
+                    ContextT = "text/css";
                     break;
                 case ".js":
                     ContextT = "text/javascript";
@@ -641,7 +649,7 @@ internal class Client
                                         String ttt;
                                         String[] tttt = curpos.Split(',', StringSplitOptions.None);
                                         ttt = tttt[0] + "," + (Convert.ToInt32(tttt[1]) + 40).ToString();
-                                        insTag += "var " + curname + "_condition = graph.insertVertex(parent, null, '" + snext[0] + "', " + ttt + ", 80, 30, 'shape=rhombus;fillColor=white;type=condition'); ";
+                                        insTag += "var " + curname + "_condition = graph.insertVertex(parent, null, '" + snext[0].Replace("\\", "\\\\").Replace("'", "\\'") + "', " + ttt + ", 80, 30, 'shape=rhombus;fillColor=white;type=condition'); ";
                                         insConnect = insConnect + "var connectorn_" + curname + "=graph.insertEdge(parent, null, ''," + curname + "," + curname + "_condition); ";
                                         if (snext.Length > 1)
                                         {
@@ -688,7 +696,7 @@ internal class Client
                             if (results[0] == "del")
                             {
                                 delfile = results[1];
-                                if (File.Exists(WebEditor.ProjectPath + "/www/" + delfile))
+                                if (delfile == Path.GetFileName(delfile) && File.Exists(WebEditor.ProjectPath + "/www/" + delfile))
                                 {
                                     File.Delete(WebEditor.ProjectPath + "/www/" + delfile);
                                 }
@@ -709,7 +717,7 @@ internal class Client
                                          "<body>\r\n"+
                                          "</body>\r\n" +
                                          "</html>";
-                                File.WriteAllText(WebEditor.ProjectPath + "/www/" + delfile, x);
+                                if (delfile == Path.GetFileName(delfile)) File.WriteAllText(WebEditor.ProjectPath + "/www/" + delfile, x);
                             }
                         }
                     }
@@ -1383,7 +1391,7 @@ internal class Client
                 if (pars.Length > 2)
                 {
                     String[] results1 = pars.Split('=', StringSplitOptions.None);
-                    if (results1[0] == "name") sname = results1[1];
+                    if (results1[0] == "name" && results1[1] == Path.GetFileName(results1[1])) sname = results1[1];
                     if (sname != "condition" && !sname.Contains('$'))
                     {
                         if (File.Exists(WebEditor.ProjectPath + "tasks/" + sname + ".xml"))
@@ -1433,7 +1441,7 @@ internal class Client
                     foreach (String str in results1)
                     {
                         String[] results2 = str.Split('=', StringSplitOptions.None);
-                        if (results2[0] == "name") sname = results2[1];
+                        if (results2[0] == "name" && results2[1] == Path.GetFileName(results2[1])) sname = results2[1];
                         if (results2[0] == "tasktype") ttype = results2[1];
                         if (results2[0] == "dll") dll = results2[1];
                     }
@@ -1499,7 +1507,11 @@ internal class Client
                         if (results2[0] == "name") sname = results2[1];
                         if (results2[0] == "oldname") soldname = results2[1];
                     }
-                    if (soldname != "" && sname != "")
+                    if (sname != Path.GetFileName(sname) || soldname != Path.GetFileName(soldname))
+                    {
+                        resText = "Ошибка запроса";
+                    }
+                    else if (soldname != "" && sname != "")
                     {
                         if (File.Exists(WebEditor.ProjectPath + "tasks/" + sname + ".js") || File.Exists(WebEditor.ProjectPath + "tasks/" + sname + ".xml"))
                         {
@@ -1824,7 +1836,7 @@ internal class Client
                                         String tempdata;
                                         if (result1[0] == "condition")
                                         {
-                                            tempdata = Array.IndexOf(logList, result1[1]).ToString();
+                                            tempdata = Math.Max(0, Array.IndexOf(logList, result1[1])).ToString();
                                         }
                                         else
                                         {
@@ -1990,25 +2002,31 @@ internal class Client
                 // Преобразовать заголовок ответа в массив байтов
                 Byte[] ResponseHEADER = System.Text.Encoding.ASCII.GetBytes(ServerResponse);
 
-                // Отправить заголовок
-                Client.GetStream().Write(ResponseHEADER, 0, ResponseHEADER.Length);
-                // Отправить файл
-                while (FS.Position < FS.Length)
+                try
                 {
-                    // Считать содержимое файла в буфер
-                    Count = FS.Read(Buffer, 0, Buffer.Length);
-                    // Отправить содержимое файла клиенту
-                    Client.GetStream().Write(Buffer, 0, Count);
+                    // Отправить заголовок
+                    Client.GetStream().Write(ResponseHEADER, 0, ResponseHEADER.Length);
+                    // Отправить файл
+                    while (FS.Position < FS.Length)
+                    {
+                        // Считать содержимое файла в буфер
+                        Count = FS.Read(Buffer, 0, Buffer.Length);
+                        // Отправить содержимое файла клиенту
+                        Client.GetStream().Write(Buffer, 0, Count);
+                    }
                 }
-
-                // Закрыть файл
-                FS.Close();
+                finally
+                {
+                    // Закрыть файл
+                    FS.Close();
+                }
             
 
         }
         catch
         {
             Console.WriteLine("WebServer Internal Error "+dbglevel);
+            try { SendError(Client, 500); } catch { Client.Close(); }
             return;
         }
 

@@ -25,27 +25,27 @@ class Program
         {
             if (ComandType == "-p")
             {
-                WebEditor.ProjectPath = s;
+                WebEditor.ProjectPath = s.EndsWith("/") ? s : s + "/";
                 Console.WriteLine("Проект " + s);
             }
             if (ComandType == "-f")
             {
-                WebEditor.wwwpath = s;
+                WebEditor.wwwpath = s.EndsWith("/") ? s : s + "/";
                 Console.WriteLine("Путь к формам " + s);
             }
             if (ComandType == "-n")
             {
-                WebEditor.ProjectPath = s;
+                WebEditor.ProjectPath = s.EndsWith("/") ? s : s + "/";
                 Console.WriteLine("Новый Проект " + s);
                 Directory.CreateDirectory(s);
                 Directory.CreateDirectory(s+"/tasks");
                 Directory.CreateDirectory(s + "/www");
                 Directory.CreateDirectory(s + "/hst");
-                // Template files are concatenated directly onto s, so s needs a trailing slash to
-                // land inside the new folder; existing copies are overwritten.
-                File.Copy(WebEditor.wwwpath + "template/tasks.xml", s + "tasks.xml", true);
-                File.Copy(WebEditor.wwwpath + "template/tagl.txt", s + "tagl.txt", true);
-                File.Copy(WebEditor.wwwpath + "template/project.xml", s + "project.xml", true);
+                // Template files are copied into the new folder (the project path with its trailing
+                // slash); existing copies are overwritten.
+                File.Copy(WebEditor.wwwpath + "template/tasks.xml", WebEditor.ProjectPath + "tasks.xml", true);
+                File.Copy(WebEditor.wwwpath + "template/tagl.txt", WebEditor.ProjectPath + "tagl.txt", true);
+                File.Copy(WebEditor.wwwpath + "template/project.xml", WebEditor.ProjectPath + "project.xml", true);
             }
             if (ComandType == "-t")
             {
@@ -80,7 +80,7 @@ class Server
 
     public Server(int Port)
     {
-        Listener = new TcpListener(IPAddress.Any, Port);
+        Listener = new TcpListener(IPAddress.Loopback, Port);
         Listener.Start();
         while (true)
         {

@@ -48,15 +48,18 @@ public class ConsoleProcess : IDisposable
         return Path.Combine(dir.FullName, "wwwforms") + "/";
     }
 
-    // Sends one request and returns the whole answer: status line, headers and body.
-    public string Http(string method, string path, string body = "")
+    // Sends one request and returns the whole answer: status line, headers and body; the body follows the
+    // headers after pause milliseconds.
+    public string Http(string method, string path, string body = "", int pause = 0)
     {
         using var client = new TcpClient("127.0.0.1", Port) { ReceiveTimeout = 10000 };
         var stream = client.GetStream();
         byte[] content = Encoding.ASCII.GetBytes(body);
         string head = method + " " + path + " HTTP/1.1\r\nHost: localhost\r\n" +
             (method == "POST" ? "Content-Type: application/x-www-form-urlencoded\r\nContent-Length: " + content.Length + "\r\n" : "") + "\r\n";
-        stream.Write(Encoding.ASCII.GetBytes(head).Concat(content).ToArray());
+        stream.Write(Encoding.ASCII.GetBytes(head));
+        Thread.Sleep(pause);
+        stream.Write(content);
         var answer = new MemoryStream();
         stream.CopyTo(answer);
         return Encoding.UTF8.GetString(answer.ToArray());

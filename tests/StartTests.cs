@@ -1,3 +1,6 @@
+using System.Net;
+using System.Net.NetworkInformation;
+using System.Net.Sockets;
 using Xunit;
 
 public class StartTests : IClassFixture<ConsoleProcess>
@@ -13,6 +16,14 @@ public class StartTests : IClassFixture<ConsoleProcess>
             Assert.Equal(File.ReadAllText(ConsoleProcess.Forms + "template/" + file), console.Read(file));
         Assert.Contains("Новый Проект " + console.Project, console.Output.ToString());
         Assert.Contains("tasklogic.html", console.Get("/"));
+
+        using (var bare = ConsoleProcess.Start("-f", ConsoleProcess.Forms.TrimEnd('/'), "-n", console.Project + "bare"))
+        {
+            Assert.True(File.Exists(console.Project + "bare/project.xml"));
+            Assert.Contains("<p>OK</p>", bare.Post("/logon.html", "pass", "x"));
+        }
+        using (var bare = ConsoleProcess.Start("-p", console.Project + "bare", "-f", ConsoleProcess.Forms))
+            Assert.Contains("<p>OK</p>", bare.Post("/logon.html", "pass", "x"));
     }
 
     [Fact]
@@ -24,6 +35,9 @@ public class StartTests : IClassFixture<ConsoleProcess>
         Assert.Contains("Проект " + console.Project, output);
         Assert.Contains("Веб итерфейс http://localhost:" + existing.Port + "/", output);
         Assert.Contains("OK", existing.Post("/logon.html", "pass", "pw"));
+        var outside = NetworkInterface.GetAllNetworkInterfaces().SelectMany(n => n.GetIPProperties().UnicastAddresses).Select(u => u.Address)
+            .Where(a => a.AddressFamily == AddressFamily.InterNetwork && !IPAddress.IsLoopback(a));
+        foreach (IPAddress address in outside) Assert.Throws<SocketException>(() => new TcpClient().Connect(address, existing.Port));
     }
 
     [Fact]
@@ -34,7 +48,8 @@ public class StartTests : IClassFixture<ConsoleProcess>
         Assert.Contains("Content-Type: text/html", menu);
         Assert.EndsWith(File.ReadAllText(ConsoleProcess.Forms + "index.htm"), menu);
         Assert.Contains("Content-Type: application/json", console.Get("/package.json"));
-        Assert.StartsWith("HTTP/1.1 404", console.Get("/nothing.html"));
+        Assert.Contains("Content-Type: text/css", console.Get("/node_modules/mxgraph/javascript/src/css/common.css"));
+        Assert.StartsWith("HTTP/1.1 404", console.Get("/nothing.png"));
         Assert.StartsWith("HTTP/1.1 400", console.Get("/../project.xml"));
     }
 
@@ -52,6 +67,12 @@ public class StartTests : IClassFixture<ConsoleProcess>
         string logout = File.ReadAllText(ConsoleProcess.Forms + "logout.html");
         string session = console.Logon();
         Assert.Contains("tasklogic.html", console.Get(session + "index.htm"));
+        console.Post(session + "newtask.htm", "name", "guarded", "tasktype", "timer", "dll", "");
+        Assert.EndsWith(logout, console.Post("/systemcid1234/guarded.task", "interval", "5"));
+        Assert.EndsWith(logout, console.Post("/newtask.htm", "name", "open", "tasktype", "timer", "dll", ""));
+        Assert.EndsWith(logout, console.Get("/security.html"));
+        Assert.DoesNotContain("interval", console.Read("tasks/guarded.xml"));
+        Assert.False(File.Exists(console.Project + "tasks/open.xml"));
         Assert.EndsWith(logout, console.Get("/systemcid1234/index.htm"));
         Assert.EndsWith(logout, console.Get(session + "logout.html"));
         Assert.EndsWith(logout, console.Get(session + "index.htm"));

@@ -28,6 +28,8 @@ public class TagTests : IClassFixture<ConsoleProcess>
         Assert.Contains("<p>OK</p>", Edit("ind", number.ToString(), "name", "changed", "type", "string", "size", "2", "save", "1", "def", "7", "descr", "x"));
         Assert.Equal("changed\tstring\t2\t1\t7\tx", File.ReadAllLines(console.Project + "tagl.txt")[number - 1]);
         Assert.Contains("Неверный формат", Edit("ind", "0", "name", "short"));
+        Assert.Contains("<p>OK</p>", console.Http("POST", session + "tagedit.html", ConsoleProcess.Form(Add("late", "")), 300));
+        Assert.Contains("late\tint\t1\t0\t5\t", console.Read("tagl.txt"));
     }
 
     [Fact]

@@ -41,6 +41,9 @@ public class TaskTests : IClassFixture<ConsoleProcess>
         Assert.Contains("graph.insertEdge(parent, null, 'No',t1_condition,t1);", page);
         Assert.Contains("graph.insertEdge(parent, null, 'Yes',t1_condition,t2);", page);
         Assert.Contains("graph.insertEdge(parent, null, '',t2,t1);", page);
+
+        File.WriteAllText(console.Project + "tasks.xml", "<tasks><task><name>q</name><type>timer</type><nextcondition>$mode == 'auto'</nextcondition></task></tasks>");
+        Assert.Contains("graph.insertVertex(parent, null, '$mode == \\'auto\\'', 10,50,", console.Get(session + "tasklogic.html"));
     }
 
     [Fact]
@@ -56,6 +59,8 @@ public class TaskTests : IClassFixture<ConsoleProcess>
         Assert.False(File.Exists(console.Project + "tasks/cond1.xml"));
         Assert.Contains("Задача уже существует", NewTask("timer1", "timer"));
         Assert.Contains("Задайте имя и тип задачи", NewTask("", "timer"));
+        Assert.Contains("Задайте имя и тип задачи", NewTask("../outside", "timer"));
+        Assert.False(File.Exists(console.Project + "outside.xml"));
     }
 
     [Fact]
@@ -67,6 +72,9 @@ public class TaskTests : IClassFixture<ConsoleProcess>
         Assert.EndsWith("OK", console.Post(session + "deletetask.htm", "name", "gonejs"));
         Assert.False(File.Exists(console.Project + "tasks/gone.xml") || File.Exists(console.Project + "tasks/gonejs.js"));
         Assert.EndsWith("Не найден файл", console.Post(session + "deletetask.htm", "name", "gone"));
+        File.WriteAllText(console.Project + "kept.xml", "<kept/>");
+        Assert.EndsWith("Не найден файл", console.Post(session + "deletetask.htm", "name", "../kept"));
+        Assert.True(File.Exists(console.Project + "kept.xml"));
     }
 
     [Fact]
@@ -80,6 +88,8 @@ public class TaskTests : IClassFixture<ConsoleProcess>
         Assert.Equal("//beforejs\r\n", console.Read("tasks/afterjs.js"));
         Assert.Contains("Такая задача уже существует!", console.Post(session + "newtaskname.htm", "name", "after", "oldname", "before"));
         Assert.Contains("Исходный файл не найден", console.Post(session + "newtaskname.htm", "name", "other", "oldname", "none"));
+        Assert.Contains("Ошибка запроса", console.Post(session + "newtaskname.htm", "name", "../moved", "oldname", "before"));
+        Assert.False(File.Exists(console.Project + "moved.xml"));
     }
 
     [Fact]
@@ -121,6 +131,10 @@ public class TaskTests : IClassFixture<ConsoleProcess>
         Assert.Equal("6", rows[1].SelectSingleNode("condition").InnerText);
         Assert.Contains("<td><input type=\"text\" name=\"tag\" value=\"level\"></td><td><input type=\"text\" name=\"condition\" value=\">=\"></td>", page);
         Assert.Contains("value=\"Высокий\"", console.Get(session + "high.task"));
+        console.Post(session + "high.task", "data", "1", "tag", "level", "condition", "=>", "value", "5", "text", "");
+        Assert.Equal("0", Root("tasks/high.xml").SelectSingleNode("data/condition").InnerText);
+        Assert.Contains("name=\"condition\" value=\"\"", console.Get(session + "high.task"));
+        Assert.StartsWith("HTTP/1.1 500", console.Get(session + "none.task"));
 
         NewTask("plc", "io", "driver");
         Assert.Contains("value=\"10.0.0.1\"", console.Post(session + "plc.task", "address", "10.0.0.1"));

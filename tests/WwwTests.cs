@@ -23,6 +23,8 @@ public class WwwTests : IClassFixture<ConsoleProcess>
         string list = console.Post(session + "www.html", "new", "new.html");
         Assert.Contains("<td>new.html</td>", list);
         Assert.Contains("<meta charset = \"utf-8\">", console.Read("www/new.html"));
+        console.Post(session + "www.html", "new", "../outside.html");
+        Assert.False(File.Exists(console.Project + "outside.html"));
     }
 
     [Fact]
@@ -31,6 +33,9 @@ public class WwwTests : IClassFixture<ConsoleProcess>
         File.WriteAllText(console.Project + "www/old.html", "");
         Assert.DoesNotContain("<td>old.html</td>", console.Post(session + "www.html", "del", "old.html"));
         Assert.False(File.Exists(console.Project + "www/old.html"));
+        File.WriteAllText(console.Project + "kept.html", "");
+        console.Post(session + "www.html", "del", "../kept.html");
+        Assert.True(File.Exists(console.Project + "kept.html"));
     }
 
     [Fact]
