@@ -196,8 +196,7 @@ internal class Client
                 Ext = ".html";
             }
 
-            String FilePath = "";
-            FilePath = WebEditor.wwwpath + RequestedUri.Substring(1, RequestedUri.Length-1);
+            String FilePath = WebEditor.wwwpath + RequestedUri.Substring(1, RequestedUri.Length-1);
 
             // Проверка на наличие файла. Если файл отсутствует, то отправляется ответ с кодом
             // 404 - файл не найден
@@ -766,8 +765,7 @@ internal class Client
                     String resText = "";
                     if (parstext.Length == 2)
                     {
-                        String searchparam = "";
-                        searchparam = parstext[1].ToLower().Trim();
+                        String searchparam = parstext[1].ToLower().Trim();
                         resText += " " + searchparam + "<br>";
                         String fileText = "";
                         string[] fileEntries = Directory.GetFiles(WebEditor.ProjectPath + "tasks/", "*.xml");
@@ -1052,7 +1050,7 @@ internal class Client
                             }
                         }
                     }
-                    catch (Exception ex0)
+                    catch (Exception)
                     {
                         resText = "Ошибка" + dbglevel;
                     }
@@ -1234,14 +1232,12 @@ internal class Client
                         securitygrouplist = passwordnode?.SelectNodes("group");
                         if (securitygrouplist != null)
                         {
-                            int i = 0;
                             foreach (XmlNode grouplist in securitygrouplist)
                             {
                                 XmlNode namenode = grouplist.SelectSingleNode("@name");
                                 if (namenode != null)
                                 {
                                     uselist = uselist + "<option value=\"" + namenode.InnerText + "\">" + namenode.InnerText + "</option>";
-                                    i++;
                                 }
                             }
                         }
@@ -1291,7 +1287,6 @@ internal class Client
                             if (type.Trim() == "POST")
                             {
                                 resText = "OK";
-                                string webserverenabled = "0";
                                 String pars = CurrentReply.Substring(CurrentReply.LastIndexOf('\n') + 1);
                                 pars = url2srting(pars);
                                 if (pars.Length > 2)
@@ -1362,7 +1357,7 @@ internal class Client
                
                         }
                     }
-                    catch (Exception ex0)
+                    catch (Exception)
                     {
                         resText = "Ошибка";
                     }
@@ -1541,7 +1536,6 @@ internal class Client
                                         XmlNode namenode = xRoot.SelectSingleNode("name");
                                         if(namenode!=null) xRoot?.RemoveChild(namenode);
                                         XmlElement xEl = indexFile.CreateElement("name");
-                                        xEl = indexFile.CreateElement("name");
                                         XmlText newName = indexFile.CreateTextNode(sname);
                                         xEl.AppendChild(newName);
                                         xRoot?.AppendChild(xEl);
@@ -1599,7 +1593,7 @@ internal class Client
                     }
 
                 }
-                catch (Exception ex0)
+                catch (Exception)
                 {
                 }
                 Response = Response.Replace("<INCCONTENT>", outtext);
@@ -1616,7 +1610,7 @@ internal class Client
 
             if (Ext == ".taskjs")
             {
-                String filename,filedata,filename2;
+                String filename,filename2;
                 string stringerror = "";
                 string uploadfile = "";
                 bool buploaded = false;
@@ -1717,10 +1711,10 @@ internal class Client
                         Engine engine = new Engine();
                         try
                         {
-                            Jint.Native.JsValue res = engine.Execute(uploadstring).GetCompletionValue();
+                            engine.Execute(uploadstring);
                             foreach (string tags in tagNamesList)
                             {
-                                var tagvalue = engine.GetValue(tags).ToObject();
+                                engine.GetValue(tags).ToObject();
                             }
                         }
                         catch (Exception ex)
@@ -1749,7 +1743,7 @@ internal class Client
                         }
                     }
                 }
-                catch (Exception ex0)
+                catch (Exception)
                 {
                     SendError(Client, 500);
                     return;
@@ -1843,7 +1837,6 @@ internal class Client
                                             tempdata = result1[1];
                                         }
                                         XmlElement specialnode = tasksFile.CreateElement(result1[0]);
-                                        specialnode = tasksFile.CreateElement(result1[0]);
                                         XmlText newtag1 = tasksFile.CreateTextNode(tempdata);
                                         specialnode.AppendChild(newtag1);
                                         newdata.AppendChild(specialnode);
@@ -1864,7 +1857,6 @@ internal class Client
                                         XmlNode namenode = xRoot1.SelectSingleNode(results1[0]);
                                         if(namenode!=null) xRoot1?.RemoveChild(namenode);
                                         XmlElement specialnode = tasksFile.CreateElement(results1[0]);
-                                        specialnode = tasksFile.CreateElement(results1[0]);
                                         XmlText newtag1 = tasksFile.CreateTextNode(results1[1]);
                                         specialnode.AppendChild(newtag1);
                                         xRoot1?.AppendChild(specialnode);
@@ -1908,7 +1900,7 @@ internal class Client
                                 }
                                 rHTML = rHTML + "<td><input type=\"text\" name=\"" + n1.Name + "\" value=\"" + res + "\"></td>";
                             }
-                            rHTML = rHTML += "</tr>";
+                            rHTML += "</tr>";
                         }
                         else
                         {
@@ -1959,7 +1951,7 @@ internal class Client
                     }
 
                 }
-                catch (Exception ex0)
+                catch (Exception)
                 {
                     SendError(Client, 500);
                     return;
@@ -1984,7 +1976,7 @@ internal class Client
                     FS = new FileStream(FilePath, FileMode.Open, FileAccess.Read, FileShare.Read);
 
                 }
-                catch (Exception ex0)
+                catch (Exception)
                 { //Если ошибка - отправить ответ об ошибке (внутренней)
                   //Такой как нет памяти, невозможно прочитать файл и так далее
                     SendError(Client, 500);
@@ -2165,8 +2157,7 @@ internal class Client
         urlquery = urlquery.Replace("%D0%AD", "Э");
         urlquery = urlquery.Replace("%D0%AE", "Ю");
         urlquery = urlquery.Replace("%D0%AF", "Я");
-        string decoded = urlquery.Replace("%25", "%");
-        return decoded;
+        return urlquery.Replace("%25", "%");
     }
     public static string HashPassword(string password)
     {
