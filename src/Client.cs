@@ -246,7 +246,7 @@ internal class Client
                     if (type.Trim() == "POST")
                     {
                         String pars = CurrentReply.Substring(CurrentReply.LastIndexOf('\n') + 1);
-                        pars = url2srting(pars);
+                        pars = url2string(pars);
                         Response = File.ReadAllText(FilePath);
                         if (pars.Length > 2)
                         {
@@ -302,7 +302,7 @@ internal class Client
                     {
                         List <NewTask> NewTask = new List<NewTask>();
                         String pars = CurrentReply.Substring(CurrentReply.LastIndexOf('\n') + 1);
-                        pars = url2srting(pars);
+                        pars = url2string(pars);
                         Response = "OK";
                         XmlDocument tasksFile2 = new XmlDocument();
                         tasksFile2.LoadXml(pars.Replace("graphxml=", ""));
@@ -687,7 +687,7 @@ internal class Client
                     if (type.Trim() == "POST")
                     {
                         String pars = CurrentReply.Substring(CurrentReply.LastIndexOf('\n') + 1);
-                        pars = url2srting(pars);
+                        pars = url2string(pars);
                         String delfile = "";
                         if (pars.Length > 2)
                         {
@@ -807,7 +807,7 @@ internal class Client
                         {
                             resText = "OK";
                             String pars = CurrentReply.Substring(CurrentReply.LastIndexOf('\n') + 1);
-                            pars = url2srting(pars);
+                            pars = url2string(pars);
                             if (pars.Length > 2)
                             {
                                 if (pars.Contains("del="))
@@ -905,7 +905,7 @@ internal class Client
                             {
                                 resText = "OK";
                                 String pars = CurrentReply.Substring(CurrentReply.LastIndexOf('\n') + 1);
-                                pars = url2srting(pars);
+                                pars = url2string(pars);
                                 if (pars.Length > 2)
                                 {
                                     if (pars.Contains("rtsecenabled="))
@@ -1069,7 +1069,7 @@ internal class Client
                     {
                         resText = "OK";
                         String pars = CurrentReply.Substring(CurrentReply.LastIndexOf('\n') + 1);
-                        pars = url2srting(pars);
+                        pars = url2string(pars);
                         if (pars.Length > 2)
                         {
                             string rname = "";
@@ -1142,7 +1142,7 @@ internal class Client
                         {
                             resText = "OK";
                             String pars = CurrentReply.Substring(CurrentReply.LastIndexOf('\n') + 1);
-                            pars = url2srting(pars);
+                            pars = url2string(pars);
                             if (pars.Length > 2)
                             {
                                 string ruser = "";
@@ -1288,7 +1288,7 @@ internal class Client
                             {
                                 resText = "OK";
                                 String pars = CurrentReply.Substring(CurrentReply.LastIndexOf('\n') + 1);
-                                pars = url2srting(pars);
+                                pars = url2string(pars);
                                 if (pars.Length > 2)
                                 {
                                     foreach (XmlNode x in serverlist)
@@ -1381,7 +1381,7 @@ internal class Client
                 string resText = "OK";
                 Response = File.ReadAllText(FilePath);
                 String pars = CurrentReply.Substring(CurrentReply.LastIndexOf('\n') + 1);
-                pars = url2srting(pars);
+                pars = url2string(pars);
                 String sname = "";
                 if (pars.Length > 2)
                 {
@@ -1425,7 +1425,7 @@ internal class Client
                 string resText = "OK";
                 Response = File.ReadAllText(FilePath);
                 String pars = CurrentReply.Substring(CurrentReply.LastIndexOf('\n') + 1);
-                pars = url2srting(pars);
+                pars = url2string(pars);
                 String sname = "";
                 string dll = "";
                 String taskFile = "";
@@ -1488,7 +1488,7 @@ internal class Client
                 string resText = "OK";
                 Response = File.ReadAllText(FilePath);
                 String pars = CurrentReply.Substring(CurrentReply.LastIndexOf('\n') + 1);
-                pars = url2srting(pars);
+                pars = url2string(pars);
                 String sname = "";
                 string soldname = "";
                 String taskFile;
@@ -1580,7 +1580,7 @@ internal class Client
                 if (type.Trim() == "POST")
                 {
                     string pars = CurrentReply.Substring(CurrentReply.LastIndexOf('\n') + 1);
-                    pars = url2srting(pars);
+                    pars = url2string(pars);
                     string res = pars.Remove(0,pars.IndexOf('=')+1);
                     System.IO.File.WriteAllText(telefile, res);
                 }
@@ -1620,7 +1620,7 @@ internal class Client
                 if (type.Trim() == "POST")
                 {
                     string pars = CurrentReply.Substring(CurrentReply.LastIndexOf('\n') + 1);
-                    pars = url2srting(pars);
+                    pars = url2string(pars);
                     uploaddata = pars.Remove(0, pars.IndexOf('=') + 1);
                     if (uploaddata.Contains("&checkmyscript=0"))
                     {
@@ -1783,7 +1783,7 @@ internal class Client
                     if (type.Trim() == "POST")
                     {
                         String pars = CurrentReply.Substring(CurrentReply.LastIndexOf('\n') + 1);
-                        pars = url2srting(pars);
+                        pars = url2string(pars);
                         if (pars.Length > 2)
                         {
 
@@ -1932,7 +1932,7 @@ internal class Client
             if (type.Trim() == "POST")
             {
                 string pars = CurrentReply.Substring(CurrentReply.LastIndexOf('\n') + 1);
-                pars = url2srting(pars);
+                pars = url2string(pars);
                 string res = pars.Remove(0, pars.IndexOf('=') + 1);
                 dbglevel = "Попытка записи в файл " + filename;
                 System.IO.File.WriteAllText(filename, res);
@@ -2058,7 +2058,7 @@ internal class Client
     /// Декодирование строки из URL-кодировки
     /// </summary>
     /// <param name="urlquery"></param>
-    static string url2srting(string urlquery)
+    static string url2string(string urlquery)
     {
         urlquery = urlquery.Replace("%20", " ");
         urlquery = urlquery.Replace("+", " ");
