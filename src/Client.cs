@@ -88,7 +88,7 @@ internal class Client
         
         // Буфер для хранения принятых от клиента данных
         string dbglevel ="";
-        string CurrentReply = "";
+        string CurrentRequest = "";
         byte[] Buffer = new byte[1048575];
         try
         {
@@ -98,10 +98,10 @@ internal class Client
             int Count;
             while ((Count = Client.GetStream().Read(Buffer, 0, Buffer.Length)) > 0)
             {
-                CurrentReply += Encoding.ASCII.GetString(Buffer, 0, Count);
-                int HeadEnd = CurrentReply.IndexOf("\r\n\r\n");
-                Match LengthMatch = Regex.Match(CurrentReply.Substring(0, Math.Max(HeadEnd, 0)), @"\nContent-Length:\s*(\d+)", RegexOptions.IgnoreCase);
-                if ((HeadEnd >= 0 && (!LengthMatch.Success || CurrentReply.Length - HeadEnd - 4 >= Convert.ToInt32(LengthMatch.Groups[1].Value))) || CurrentReply.Length >= (Buffer.Length / 8))
+                CurrentRequest += Encoding.ASCII.GetString(Buffer, 0, Count);
+                int HeadEnd = CurrentRequest.IndexOf("\r\n\r\n");
+                Match LengthMatch = Regex.Match(CurrentRequest.Substring(0, Math.Max(HeadEnd, 0)), @"\nContent-Length:\s*(\d+)", RegexOptions.IgnoreCase);
+                if ((HeadEnd >= 0 && (!LengthMatch.Success || CurrentRequest.Length - HeadEnd - 4 >= Convert.ToInt32(LengthMatch.Groups[1].Value))) || CurrentRequest.Length >= (Buffer.Length / 8))
                 {
                     break;
                 }
@@ -110,7 +110,7 @@ internal class Client
             //Так что нам нужно извлечь из него "/Privet/test.htm"
             // В первой строке после GET/POST и до HTTP/ будет содержаться запрашиваемый ресурс;
           
-            Match ReqMatch = Regex.Match(CurrentReply, @"^\w+\s+([^\s\?]+)[^\s]*\s+HTTP/.*|");
+            Match ReqMatch = Regex.Match(CurrentRequest, @"^\w+\s+([^\s\?]+)[^\s]*\s+HTTP/.*|");
           
             // Если запрос не удался, послать ответ "Bad request" и закрыть соединение
             if (ReqMatch == Match.Empty)
@@ -125,8 +125,8 @@ internal class Client
             if(ReqMatch.Value.Contains('?') && ReqMatch.Value.Contains('&'))
                 parameters = ReqMatch.Value.Substring(ReqMatch.Value.IndexOf('&')+1,ReqMatch.Value.LastIndexOf(' ')-ReqMatch.Value.IndexOf('&'));
             
-            String[] contextype = CurrentReply.Split("/", StringSplitOptions.None);
-            String type = contextype[0];
+            String[] requestparts = CurrentRequest.Split("/", StringSplitOptions.None);
+            String type = requestparts[0];
             RequestedUri = Uri.UnescapeDataString(RequestedUri); //Декодировать из URL в нормальную строку
             
             // Если в строке содержится "..", передать ответ об ошибке.
@@ -245,7 +245,7 @@ internal class Client
                     Response = File.ReadAllText(FilePath);
                     if (type.Trim() == "POST")
                     {
-                        String pars = CurrentReply.Substring(CurrentReply.LastIndexOf('\n') + 1);
+                        String pars = CurrentRequest.Substring(CurrentRequest.LastIndexOf('\n') + 1);
                         pars = url2string(pars);
                         Response = File.ReadAllText(FilePath);
                         if (pars.Length > 2)
@@ -301,7 +301,7 @@ internal class Client
                     if (type.Trim() == "POST")
                     {
                         List <NewTask> NewTask = new List<NewTask>();
-                        String pars = CurrentReply.Substring(CurrentReply.LastIndexOf('\n') + 1);
+                        String pars = CurrentRequest.Substring(CurrentRequest.LastIndexOf('\n') + 1);
                         pars = url2string(pars);
                         Response = "OK";
                         XmlDocument tasksFile2 = new XmlDocument();
@@ -645,10 +645,10 @@ internal class Client
                                     if (curnode != null)
                                     {
                                         String[] snext = curnode.InnerText.Split(Convert.ToChar(9), StringSplitOptions.None);
-                                        String ttt;
-                                        String[] tttt = curpos.Split(',', StringSplitOptions.None);
-                                        ttt = tttt[0] + "," + (Convert.ToInt32(tttt[1]) + 40).ToString();
-                                        insTag += "var " + curname + "_condition = graph.insertVertex(parent, null, '" + snext[0].Replace("\\", "\\\\").Replace("'", "\\'") + "', " + ttt + ", 80, 30, 'shape=rhombus;fillColor=white;type=condition'); ";
+                                        String condpos;
+                                        String[] curposxy = curpos.Split(',', StringSplitOptions.None);
+                                        condpos = curposxy[0] + "," + (Convert.ToInt32(curposxy[1]) + 40).ToString();
+                                        insTag += "var " + curname + "_condition = graph.insertVertex(parent, null, '" + snext[0].Replace("\\", "\\\\").Replace("'", "\\'") + "', " + condpos + ", 80, 30, 'shape=rhombus;fillColor=white;type=condition'); ";
                                         insConnect = insConnect + "var connectorn_" + curname + "=graph.insertEdge(parent, null, ''," + curname + "," + curname + "_condition); ";
                                         if (snext.Length > 1)
                                         {
@@ -686,7 +686,7 @@ internal class Client
                     //Читаем список файлов
                     if (type.Trim() == "POST")
                     {
-                        String pars = CurrentReply.Substring(CurrentReply.LastIndexOf('\n') + 1);
+                        String pars = CurrentRequest.Substring(CurrentRequest.LastIndexOf('\n') + 1);
                         pars = url2string(pars);
                         String delfile = "";
                         if (pars.Length > 2)
@@ -750,9 +750,9 @@ internal class Client
                     int i = 0;
                     dbglevel = "Попытка загрузки файла " + WebEditor.ProjectPath + "tagl.txt";
                     foreach (string x in File.ReadLines(WebEditor.ProjectPath + "tagl.txt")){
-                        string[] fname = x.Split(Convert.ToChar(9));
-                        temp = temp + "<tr onclick =\"selecttag(this," + i.ToString() + ")\"><td>"+(i+1).ToString()+"</td><td>" + fname[0] + "</td><td>" + fname[1] + "</td><td>" + fname[2]+"</td><td>"+fname[3]+"</td><td>"+fname[4] + "</td>";
-                        if (fname.Length > 5) temp += "<td>" + fname[5] + "</td></tr>"; else temp +="<td>  </td></tr>";
+                        string[] fields = x.Split(Convert.ToChar(9));
+                        temp = temp + "<tr onclick =\"selecttag(this," + i.ToString() + ")\"><td>"+(i+1).ToString()+"</td><td>" + fields[0] + "</td><td>" + fields[1] + "</td><td>" + fields[2]+"</td><td>"+fields[3]+"</td><td>"+fields[4] + "</td>";
+                        if (fields.Length > 5) temp += "<td>" + fields[5] + "</td></tr>"; else temp +="<td>  </td></tr>";
                         i++;
                     }
                     Response = Response.Replace("<INCCONTENT>", temp);
@@ -806,7 +806,7 @@ internal class Client
                         if (type.Trim() == "POST")
                         {
                             resText = "OK";
-                            String pars = CurrentReply.Substring(CurrentReply.LastIndexOf('\n') + 1);
+                            String pars = CurrentRequest.Substring(CurrentRequest.LastIndexOf('\n') + 1);
                             pars = url2string(pars);
                             if (pars.Length > 2)
                             {
@@ -904,7 +904,7 @@ internal class Client
                             if (type.Trim() == "POST")
                             {
                                 resText = "OK";
-                                String pars = CurrentReply.Substring(CurrentReply.LastIndexOf('\n') + 1);
+                                String pars = CurrentRequest.Substring(CurrentRequest.LastIndexOf('\n') + 1);
                                 pars = url2string(pars);
                                 if (pars.Length > 2)
                                 {
@@ -916,11 +916,11 @@ internal class Client
                                         {
                                             String confsec = resx[1];
                                             XmlNode runtimeNode = xRoot1.SelectSingleNode("runtime");
-                                            XmlNode timeoutNode = runtimeNode.SelectSingleNode("secenabled");
-                                            if(timeoutNode!=null)runtimeNode?.RemoveChild(timeoutNode);
+                                            XmlNode secenabledNode = runtimeNode.SelectSingleNode("secenabled");
+                                            if(secenabledNode!=null)runtimeNode?.RemoveChild(secenabledNode);
                                             XmlElement xRoot = indexFile.CreateElement("secenabled");
-                                            XmlText newTimeout = indexFile.CreateTextNode(confsec);
-                                            xRoot.AppendChild(newTimeout);
+                                            XmlText newSecenabled = indexFile.CreateTextNode(confsec);
+                                            xRoot.AppendChild(newSecenabled);
                                             runtimeNode?.AppendChild(xRoot);
                                             indexFile.Save(WebEditor.ProjectPath + "project.xml");
                                         }
@@ -1068,7 +1068,7 @@ internal class Client
                     if (type.Trim() == "POST")
                     {
                         resText = "OK";
-                        String pars = CurrentReply.Substring(CurrentReply.LastIndexOf('\n') + 1);
+                        String pars = CurrentRequest.Substring(CurrentRequest.LastIndexOf('\n') + 1);
                         pars = url2string(pars);
                         if (pars.Length > 2)
                         {
@@ -1092,9 +1092,9 @@ internal class Client
                                 
                                 if (xRoot != null)
                                 {
-                                    XmlNode passwordnode = xRoot.SelectSingleNode("runtime");
-                                    XmlNode rGroup = FindNodeByName(passwordnode, "group", rname);
-                                    if (rGroup != null) passwordnode.RemoveChild(rGroup);
+                                    XmlNode runtimeNode = xRoot.SelectSingleNode("runtime");
+                                    XmlNode rGroup = FindNodeByName(runtimeNode, "group", rname);
+                                    if (rGroup != null) runtimeNode.RemoveChild(rGroup);
                                     XmlElement thisNewGroup = indexFile.CreateElement("group");
                                     XmlAttribute thisNewN = indexFile.CreateAttribute("name");
                                     XmlText newN = indexFile.CreateTextNode(rname);
@@ -1109,7 +1109,7 @@ internal class Client
                                     thisNewGroup.Attributes.Append(thisNewN);
                                     thisNewGroup.AppendChild(thisNewAcc);
                                     thisNewGroup.AppendChild(thisNewPage);
-                                    passwordnode?.AppendChild(thisNewGroup);
+                                    runtimeNode?.AppendChild(thisNewGroup);
                                     indexFile.Save(WebEditor.ProjectPath + "project.xml");
                                     }
 
@@ -1135,13 +1135,13 @@ internal class Client
                     XmlElement xRoot = indexFile.DocumentElement;
                     if (xRoot != null)
                     {
-                        XmlNode passwordnode = xRoot.SelectSingleNode("runtime");
-                        XmlNodeList securitygrouplist = passwordnode.SelectNodes("user");
+                        XmlNode runtimeNode = xRoot.SelectSingleNode("runtime");
+                        XmlNodeList securitygrouplist = runtimeNode.SelectNodes("user");
                     
                         if (type.Trim() == "POST")
                         {
                             resText = "OK";
-                            String pars = CurrentReply.Substring(CurrentReply.LastIndexOf('\n') + 1);
+                            String pars = CurrentRequest.Substring(CurrentRequest.LastIndexOf('\n') + 1);
                             pars = url2string(pars);
                             if (pars.Length > 2)
                             {
@@ -1166,24 +1166,24 @@ internal class Client
                                         if (results1[0] == "fullname") fullname = results1[1];
                                     }
                                             
-                                    XmlNode rGroup = FindNodeByName(passwordnode, "user", ruser);
-                                    if (rGroup != null)
+                                    XmlNode rUser = FindNodeByName(runtimeNode, "user", ruser);
+                                    if (rUser != null)
                                     {
-                                        XmlNode passwordxml = rGroup.SelectSingleNode("pass");
+                                        XmlNode passwordxml = rUser.SelectSingleNode("pass");
                                         if (passwordxml != null && passwordxml.InnerText != "")
                                         {
                                             rpasshash = passwordxml.InnerText;
                                         }
-                                        passwordnode.RemoveChild(rGroup);
+                                        runtimeNode.RemoveChild(rUser);
                                     }
-                                    XmlElement thisNewGroup = indexFile.CreateElement("user");
+                                    XmlElement thisNewUser = indexFile.CreateElement("user");
                                     XmlAttribute thisNewN = indexFile.CreateAttribute("name");
                                     XmlText newN = indexFile.CreateTextNode(ruser);
                                     thisNewN.AppendChild(newN);
 
-                                    XmlElement thisNewaccl = indexFile.CreateElement("mygroup");
-                                    XmlText newaccl = indexFile.CreateTextNode(rmygroup);
-                                    thisNewaccl.AppendChild(newaccl);
+                                    XmlElement thisNewMygroup = indexFile.CreateElement("mygroup");
+                                    XmlText newMygroup = indexFile.CreateTextNode(rmygroup);
+                                    thisNewMygroup.AppendChild(newMygroup);
 
                                     XmlElement thisNewCont = indexFile.CreateElement("contact");
                                     XmlText newCont = indexFile.CreateTextNode(contact);
@@ -1208,12 +1208,12 @@ internal class Client
                                     XmlText newPass = indexFile.CreateTextNode(tmppsh);
                                     thisNewPass.AppendChild(newPass);
 
-                                    thisNewGroup.Attributes.Append(thisNewN);
-                                    thisNewGroup.AppendChild(thisNewaccl);
-                                    thisNewGroup.AppendChild(thisNewPass);
-                                    thisNewGroup.AppendChild(thisNewCont);
-                                    thisNewGroup.AppendChild(thisNewName);
-                                    passwordnode?.AppendChild(thisNewGroup);
+                                    thisNewUser.Attributes.Append(thisNewN);
+                                    thisNewUser.AppendChild(thisNewMygroup);
+                                    thisNewUser.AppendChild(thisNewPass);
+                                    thisNewUser.AppendChild(thisNewCont);
+                                    thisNewUser.AppendChild(thisNewName);
+                                    runtimeNode?.AppendChild(thisNewUser);
                                     indexFile.Save(WebEditor.ProjectPath + "project.xml");
                                     
                                 }
@@ -1229,7 +1229,7 @@ internal class Client
 
                         }
 
-                        securitygrouplist = passwordnode?.SelectNodes("group");
+                        securitygrouplist = runtimeNode?.SelectNodes("group");
                         if (securitygrouplist != null)
                         {
                             foreach (XmlNode grouplist in securitygrouplist)
@@ -1244,11 +1244,11 @@ internal class Client
                             
                         string rddusercontact = "";
                         string rddfullname = "";
-                        String[] results2 = CurrentReply.Split("&", StringSplitOptions.None);
+                        String[] results2 = CurrentRequest.Split("&", StringSplitOptions.None);
 
                         if (results2.Length > 1)
                         {
-                            XmlNode loginnode = FindNodeByName(passwordnode, "user", results2[1]);
+                            XmlNode loginnode = FindNodeByName(runtimeNode, "user", results2[1]);
                             if (loginnode != null)
                             {
                                 XmlNode contactnode = loginnode.SelectSingleNode("contact");
@@ -1287,7 +1287,7 @@ internal class Client
                             if (type.Trim() == "POST")
                             {
                                 resText = "OK";
-                                String pars = CurrentReply.Substring(CurrentReply.LastIndexOf('\n') + 1);
+                                String pars = CurrentRequest.Substring(CurrentRequest.LastIndexOf('\n') + 1);
                                 pars = url2string(pars);
                                 if (pars.Length > 2)
                                 {
@@ -1380,7 +1380,7 @@ internal class Client
             {
                 string resText = "OK";
                 Response = File.ReadAllText(FilePath);
-                String pars = CurrentReply.Substring(CurrentReply.LastIndexOf('\n') + 1);
+                String pars = CurrentRequest.Substring(CurrentRequest.LastIndexOf('\n') + 1);
                 pars = url2string(pars);
                 String sname = "";
                 if (pars.Length > 2)
@@ -1424,7 +1424,7 @@ internal class Client
             {
                 string resText = "OK";
                 Response = File.ReadAllText(FilePath);
-                String pars = CurrentReply.Substring(CurrentReply.LastIndexOf('\n') + 1);
+                String pars = CurrentRequest.Substring(CurrentRequest.LastIndexOf('\n') + 1);
                 pars = url2string(pars);
                 String sname = "";
                 string dll = "";
@@ -1487,7 +1487,7 @@ internal class Client
             {
                 string resText = "OK";
                 Response = File.ReadAllText(FilePath);
-                String pars = CurrentReply.Substring(CurrentReply.LastIndexOf('\n') + 1);
+                String pars = CurrentRequest.Substring(CurrentRequest.LastIndexOf('\n') + 1);
                 pars = url2string(pars);
                 String sname = "";
                 string soldname = "";
@@ -1579,7 +1579,7 @@ internal class Client
                 string outtext = "";
                 if (type.Trim() == "POST")
                 {
-                    string pars = CurrentReply.Substring(CurrentReply.LastIndexOf('\n') + 1);
+                    string pars = CurrentRequest.Substring(CurrentRequest.LastIndexOf('\n') + 1);
                     pars = url2string(pars);
                     string res = pars.Remove(0,pars.IndexOf('=')+1);
                     System.IO.File.WriteAllText(telefile, res);
@@ -1619,7 +1619,7 @@ internal class Client
                 
                 if (type.Trim() == "POST")
                 {
-                    string pars = CurrentReply.Substring(CurrentReply.LastIndexOf('\n') + 1);
+                    string pars = CurrentRequest.Substring(CurrentRequest.LastIndexOf('\n') + 1);
                     pars = url2string(pars);
                     uploaddata = pars.Remove(0, pars.IndexOf('=') + 1);
                     if (uploaddata.Contains("&checkmyscript=0"))
@@ -1782,7 +1782,7 @@ internal class Client
 
                     if (type.Trim() == "POST")
                     {
-                        String pars = CurrentReply.Substring(CurrentReply.LastIndexOf('\n') + 1);
+                        String pars = CurrentRequest.Substring(CurrentRequest.LastIndexOf('\n') + 1);
                         pars = url2string(pars);
                         if (pars.Length > 2)
                         {
@@ -1931,7 +1931,7 @@ internal class Client
 
             if (type.Trim() == "POST")
             {
-                string pars = CurrentReply.Substring(CurrentReply.LastIndexOf('\n') + 1);
+                string pars = CurrentRequest.Substring(CurrentRequest.LastIndexOf('\n') + 1);
                 pars = url2string(pars);
                 string res = pars.Remove(0, pars.IndexOf('=') + 1);
                 dbglevel = "Попытка записи в файл " + filename;
