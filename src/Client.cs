@@ -645,9 +645,8 @@ internal class Client
                                     if (curnode != null)
                                     {
                                         String[] snext = curnode.InnerText.Split(Convert.ToChar(9), StringSplitOptions.None);
-                                        String condpos;
                                         String[] curposxy = curpos.Split(',', StringSplitOptions.None);
-                                        condpos = curposxy[0] + "," + (Convert.ToInt32(curposxy[1]) + 40).ToString();
+                                        String condpos = curposxy[0] + "," + (Convert.ToInt32(curposxy[1]) + 40).ToString();
                                         insTag += "var " + curname + "_condition = graph.insertVertex(parent, null, '" + snext[0].Replace("\\", "\\\\").Replace("'", "\\'") + "', " + condpos + ", 80, 30, 'shape=rhombus;fillColor=white;type=condition'); ";
                                         insConnect = insConnect + "var connectorn_" + curname + "=graph.insertEdge(parent, null, ''," + curname + "," + curname + "_condition); ";
                                         if (snext.Length > 1)
